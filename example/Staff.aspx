@@ -1,0 +1,2 @@
+<%@ Page Language="C#" %>
+<html><body><p>Staff page for <%= Server.HtmlEncode(User.Identity.Name) %></p></body></html>
