@@ -19,12 +19,17 @@ namespace System.DirectoryServices
         private PropertyCollection properties = new PropertyCollection();
 
         /// <summary>
-        /// One connection for each server and account, kept open: closing one can end the process on
-        /// Mono, whose NetworkStream throws ObjectDisposedException into Novell's reader thread, which
-        /// catches only IOException.
+        /// One connection for each server and account, kept open with the server's schema: closing one
+        /// can end the process on Mono, whose NetworkStream throws ObjectDisposedException into Novell's
+        /// reader thread, which catches only IOException.
         /// </summary>
-        private static readonly Dictionary<string, LdapConnection> connections =
-            new Dictionary<string, LdapConnection>();
+        private static readonly Dictionary<string, Server> servers = new Dictionary<string, Server>();
+
+        private class Server
+        {
+            public readonly LdapConnection Connection = new LdapConnection();
+            public LdapSchema Schema;
+        }
 
         /// <summary>
         /// The path is "LDAP://host:port/base DN".
@@ -62,36 +67,36 @@ namespace System.DirectoryServices
                 properties = result.Properties;
         }
 
-        private LdapConnection Connect()
+        private Server Connect()
         {
             string key = host + ":" + port + ":" + username + ":" + password;
-            lock (connections)
+            lock (servers)
             {
-                LdapConnection connection;
-                if (!connections.TryGetValue(key, out connection) || !connection.Connected)
+                Server server;
+                if (!servers.TryGetValue(key, out server) || !server.Connection.Connected)
                 {
-                    connection = new LdapConnection();
-                    connection.Connect(host, port);
-                    connection.Bind(username, password);
-                    connections[key] = connection;
+                    server = new Server();
+                    server.Connection.Connect(host, port);
+                    server.Connection.Bind(username, password);
+                    server.Schema = server.Connection.FetchSchema(server.Connection.GetSchemaDN());
+                    servers[key] = server;
                 }
-                return connection;
+                return server;
             }
         }
 
         internal SearchResultCollection Search(int scope, string filter, string[] propertiesToLoad)
         {
-            LdapConnection connection = Connect();
-            LdapSchema schema = connection.FetchSchema(connection.GetSchemaDN());
+            Server server = Connect();
             List<SearchResult> results = new List<SearchResult>();
-            LdapSearchResults found = connection.Search(DistinguishedName, scope, filter, propertiesToLoad, false);
+            LdapSearchResults found = server.Connection.Search(DistinguishedName, scope, filter, propertiesToLoad, false);
             while (found.hasMore())
             {
                 LdapEntry entry = found.next();
                 PropertyCollection values = new PropertyCollection();
                 foreach (LdapAttribute attribute in entry.getAttributeSet())
                 {
-                    LdapAttributeSchema type = schema.getAttributeSchema(attribute.getBaseName());
+                    LdapAttributeSchema type = server.Schema.getAttributeSchema(attribute.getBaseName());
                     bool octets = type != null && type.SyntaxString == OCTET_STRING_SYNTAX;
                     foreach (sbyte[] value in attribute.ByteValueArray)
                     {
