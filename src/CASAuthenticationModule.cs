@@ -117,12 +117,18 @@ namespace CASAuthentication
                 XmlTextReader reader = new XmlTextReader(url);
                 reader.DtdProcessing = DtdProcessing.Prohibit;
                 reader.XmlResolver = null;
-                while (reader.Read())
+                try
                 {
-                    if (reader.LocalName == "user")
-                        username = reader.ReadString();
+                    while (reader.Read())
+                    {
+                        if (reader.LocalName == "user")
+                            username = reader.ReadString();
+                    }
                 }
-                reader.Close();
+                finally
+                {
+                    reader.Close();
+                }
 
                 // if ticket validated
                 if (username != null && username != "")

@@ -55,12 +55,14 @@ namespace CASAuthentication
             // The user name is escaped before it is placed in the filter, so characters such as
             // '*' or ')' cannot change the query.
             string filter = String.Format("(&(objectCategory=person)(sAMAccountName={0}))", escapeFilterValue(username));
-            DirectorySearcher users = new DirectorySearcher(root, filter);
-            SearchResultCollection results = users.FindAll();
-            // Throws when no account matches, so the principal cannot be built.
-            if (!(results.Count > 0))
-                throw new ArgumentException("Username not found in directory");
-            return results[0];
+            using (DirectorySearcher users = new DirectorySearcher(root, filter))
+            using (SearchResultCollection results = users.FindAll())
+            {
+                // Throws when no account matches, so the principal cannot be built.
+                if (!(results.Count > 0))
+                    throw new ArgumentException("Username not found in directory");
+                return results[0];
+            }
         }
 
 
@@ -121,9 +123,13 @@ namespace CASAuthentication
             filter.Append(")");
 
             // Search groups and save group names
-            DirectorySearcher groups = new DirectorySearcher(root, filter.ToString(), new String[] { "CN" });
-            foreach (SearchResult group in groups.FindAll())
-                roles.Add(group.Properties["CN"][0].ToString(), 1);
+            // Groups in different containers may share a CN; it is one role.
+            using (DirectorySearcher groups = new DirectorySearcher(root, filter.ToString(), new String[] { "CN" }))
+            using (SearchResultCollection found = groups.FindAll())
+                foreach (SearchResult group in found)
+                    roles[group.Properties["CN"][0].ToString()] = 1;
+            user.Dispose();
+            root.Dispose();
         }
     }
 }

@@ -117,6 +117,9 @@ namespace CASAuthentication.Tests
             Assert.Matches(APP_TICKET, answer.AppTicket);
         }
 
+        /// <summary>
+        /// jdoe is in two groups named Staff, in different containers: one role.
+        /// </summary>
         [Fact]
         public void RolesAreTheDirectoryGroups()
         {

@@ -10,7 +10,7 @@ using Novell.Directory.Ldap;
 
 namespace System.DirectoryServices
 {
-    public class DirectoryEntry
+    public class DirectoryEntry : IDisposable
     {
         private const string OCTET_STRING_SYNTAX = "1.3.6.1.4.1.1466.115.121.1.40";
         private readonly string host, username, password;
@@ -56,6 +56,13 @@ namespace System.DirectoryServices
         public PropertyCollection Properties
         {
             get { return properties; }
+        }
+
+        /// <summary>
+        /// Releases nothing: the connection stays open for the next entry (see servers).
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         /// <summary>
@@ -135,7 +142,7 @@ namespace System.DirectoryServices
         }
     }
 
-    public class DirectorySearcher
+    public class DirectorySearcher : IDisposable
     {
         private readonly DirectoryEntry root;
         private readonly string filter;
@@ -159,11 +166,19 @@ namespace System.DirectoryServices
         {
             return root.Search(LdapConnection.SCOPE_SUB, filter, propertiesToLoad);
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class SearchResultCollection : ReadOnlyCollection<SearchResult>
+    public class SearchResultCollection : ReadOnlyCollection<SearchResult>, IDisposable
     {
         internal SearchResultCollection(IList<SearchResult> results) : base(results)
+        {
+        }
+
+        public void Dispose()
         {
         }
     }
