@@ -1,7 +1,6 @@
 using System;
 using System.Web;
 using System.Web.Caching;
-using System.Runtime.Remoting.Messaging;
 using System.Xml;
 using System.Security.Principal;
 using System.Text.RegularExpressions;

@@ -1,6 +1,4 @@
 using System;
-using System.Collections;
-using System.Web;
 using System.Security.Principal;
 
 using System.DirectoryServices;
