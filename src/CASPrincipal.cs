@@ -57,7 +57,7 @@ namespace CASAuthentication
             using (SearchResultCollection results = users.FindAll())
             {
                 // Throws when no account matches, so the principal cannot be built.
-                if (!(results.Count > 0))
+                if (results.Count == 0)
                     throw new ArgumentException("Username not found in directory");
                 return results[0];
             }
