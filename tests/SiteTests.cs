@@ -9,8 +9,8 @@ using Xunit;
 namespace CASAuthentication.Tests
 {
     /// <summary>
-    /// Runs the jobs through the example site that ./start serves, with the sign-on and directory
-    /// stand-ins behind it.
+    /// Signs in, reads roles and is refused through the example site that ./start serves, with the
+    /// sign-on and directory stand-ins behind it.
     /// </summary>
     public class SiteTests
     {
